@@ -813,6 +813,30 @@ namespace Gorilla.src
             this.GorillaBeatChest1.Play();
         }
 
+        // plays the sound at that index of the state's array, grouped as AudioStep groups them
+        [ClientRpc]
+        public void PushSoundClientRpc(State state, int index)
+        {
+            switch (state)
+            {
+                case State.Patrol:
+                case State.InvestigateNoise:
+                case State.Guard:
+                case State.HeadingToEntrance:
+                    GorillaPassiveSounds[index].Play();
+                    break;
+
+                case State.AssertDom:
+                    GorillaStressedSounds[index].Play();
+                    break;
+
+                case State.Aggro:
+                case State.EnemyAggro:
+                    GorillaAngrySounds[index].Play();
+                    break;
+            }
+        }
+
 
         public void facePosition(Vector3 pos)
         {
@@ -1331,7 +1355,7 @@ namespace Gorilla.src
             // enemy attack: any other enemy hit
             else if (playerWhoHit == null && enemyHP > 0 && RoundManager.Instance.IsHost && CanJoinEnemyAggro())
             {
-                EnemyAI hitter = FindEnemyHitter();
+                EnemyAI hitter = FindEnemyHitter(transform.position);
                 if (hitter != null)
                 {
                     EnterEnemyAggro(hitter);
@@ -1442,7 +1466,7 @@ namespace Gorilla.src
                     SwitchToBehaviourClientRpc((int)State.Guard);
                 }
             }
-            else if (state == (int)State.Guard || state == (int)State.HeadingToEntrance)
+            else if (state == (int)State.Guard)
             {
                 StartSearch(transform.position);
                 RerollWarnChance(); // re-roll the first-phase bit whenever the owner is lost
@@ -1959,16 +1983,16 @@ namespace Gorilla.src
             if (commandHoldTimer <= 0f) EndCommand();
         }
 
-        // the enemy that just hit the gorilla: the closest living non-gorilla enemy within range
-        private EnemyAI FindEnemyHitter()
+        // the enemy that just hit the gorilla, or hurt a player: the closest living non-gorilla enemy within range of that position
+        public static EnemyAI FindEnemyHitter(Vector3 position)
         {
             EnemyAI best = null;
             float bestDist = enemyHitSearchRange;
             foreach (EnemyAI e in RoundManager.Instance.SpawnedEnemies)
             {
-                if (e == null || e == this || e.isEnemyDead) continue;
+                if (e == null || e.isEnemyDead) continue;
                 if (e is GorillaAI) continue; // no gorilla infighting
-                float d = Vector3.Distance(transform.position, e.transform.position);
+                float d = Vector3.Distance(position, e.transform.position);
                 if (d <= bestDist)
                 {
                     bestDist = d;

@@ -249,6 +249,19 @@ namespace Gorilla
                 GorillaAI.HandleOwnerPointEmote(__instance);
             }
         }
+        /// <summary>
+        /// A postfix on the game's DamagePlayer: the closest enemy that is not a gorilla, within
+        /// GorillaAI.enemyHitSearchRange of the hurt player, is reported to the gorillas near them.
+        /// </summary>
+        [HarmonyPatch(typeof(PlayerControllerB), "DamagePlayer")]
+        private static class DamagePlayerPatch
+        {
+            [HarmonyPostfix]
+            private static void Postfix(PlayerControllerB __instance)
+            {
+                GorillaAI.ReportEnemyDamagedPlayer(__instance, GorillaAI.FindEnemyHitter(__instance.transform.position));
+            }
+        }
 
     }
 }
