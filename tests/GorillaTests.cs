@@ -193,7 +193,7 @@ namespace Gorilla.Tests
             GrabbableObject banana = Assert.Single(Object.FindObjectsOfType<GrabbableObject>());
             Assert.Equal(18, banana.scrapValue);
             Assert.Equal("Banana", banana.itemProperties.itemName);
-            Assert.True(banana.NetworkObject.IsSpawned);
+            Assert.NotEqual(0ul, banana.NetworkObjectId);
             Assert.True(DistanceTo(banana, g.transform.position) < 0.5f);
             Frame.Run(125f);
             Assert.Equal(4, Object.FindObjectsOfType<GrabbableObject>().Length);

@@ -17,7 +17,6 @@ namespace GameNetcodeStuff
         public int health = 100;
         public bool isPlayerControlled;
         public bool isPlayerDead;
-        public CauseOfDeath causeOfDeath;
         public bool isCrouching;
         public bool isInsideFactory;
         public bool activatingItem;
@@ -44,7 +43,6 @@ namespace GameNetcodeStuff
             if (health > 0) return;
             health = 0;
             isPlayerDead = true;
-            this.causeOfDeath = causeOfDeath;
         }
 
         // a living player starts the emote; not inlined, so Harmony can patch it

@@ -10,18 +10,12 @@ namespace Unity.Netcode
 
         public bool IsHost { get; private set; }
 
-        public bool IsServer { get; private set; }
-
-        public bool IsClient { get; private set; }
-
-        public bool IsListening { get; private set; }
-
         public ulong LocalClientId { get; private set; }
 
         public bool StartHost()
         {
             Singleton = this;
-            IsHost = IsServer = IsClient = IsListening = true;
+            IsHost = true;
             LocalClientId = 0;
             return true;
         }
@@ -35,14 +29,11 @@ namespace Unity.Netcode
 
         public ulong OwnerClientId { get; private set; }
 
-        public bool IsSpawned { get; private set; }
-
         // owned by the host
         public void Spawn(bool destroyWithScene = false)
         {
             NetworkObjectId = ++lastId;
             OwnerClientId = NetworkManager.Singleton.LocalClientId;
-            IsSpawned = true;
         }
 
         public void ChangeOwnership(ulong newOwnerClientId)
@@ -71,11 +62,6 @@ namespace Unity.Netcode
         public bool IsHost
         {
             get { return NetworkManager.Singleton != null && NetworkManager.Singleton.IsHost; }
-        }
-
-        public bool IsServer
-        {
-            get { return NetworkManager.Singleton != null && NetworkManager.Singleton.IsServer; }
         }
     }
 

@@ -11,8 +11,6 @@ namespace UnityEngine.AI
     public struct NavMeshHit
     {
         public Vector3 position;
-        public float distance;
-        public bool hit;
     }
 
     public class NavMeshPath
@@ -25,11 +23,8 @@ namespace UnityEngine.AI
         // the ground point below or above, found when within maxDistance
         public static bool SamplePosition(Vector3 sourcePosition, out NavMeshHit hit, float maxDistance, int areaMask)
         {
-            float distance = Mathf.Abs(sourcePosition.y);
-            hit = default;
-            if (distance > maxDistance) return false;
-            hit = new NavMeshHit { position = new Vector3(sourcePosition.x, 0f, sourcePosition.z), distance = distance, hit = true };
-            return true;
+            hit = new NavMeshHit { position = new Vector3(sourcePosition.x, 0f, sourcePosition.z) };
+            return Mathf.Abs(sourcePosition.y) <= maxDistance;
         }
     }
 

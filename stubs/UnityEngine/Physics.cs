@@ -6,9 +6,7 @@ namespace UnityEngine
 {
     public enum QueryTriggerInteraction
     {
-        UseGlobal,
-        Ignore,
-        Collide
+        Ignore
     }
 
     public class Collider : Component
@@ -45,7 +43,7 @@ namespace UnityEngine
         }
 
         // each box the ray enters within maxDistance; a box the ray starts in is not hit
-        public static RaycastHit[] RaycastAll(Vector3 origin, Vector3 direction, float maxDistance, int layerMask, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
+        public static RaycastHit[] RaycastAll(Vector3 origin, Vector3 direction, float maxDistance, int layerMask, QueryTriggerInteraction queryTriggerInteraction)
         {
             return Hits(origin, direction.normalized, maxDistance, layerMask).ToArray();
         }
