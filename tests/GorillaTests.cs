@@ -37,7 +37,6 @@ namespace Gorilla.Tests
         {
             Host.Open();
             GorillaAI g = Host.Spawn(new Vector3(0f, 0f, -6f));
-            Frame.Step(0.05f);
             g.willWarnThisTime = true;
             Assert.True(Host.RunUntil(() => { g.anger = 50f; return Host.State(g) == State.AssertDom; }, 4f));
             Assert.True(Host.RunUntil(() => { g.anger = 50f; return g.GorillaBeatChest1.isPlaying; }, 3f));
@@ -58,7 +57,6 @@ namespace Gorilla.Tests
         {
             Host.Open();
             GorillaAI g = Host.Spawn(new Vector3(0f, 0f, -20f));
-            Frame.Step(0.05f);
             g.willWarnThisTime = false;
             g.anger = 100f;
             Assert.True(Host.RunUntil(() => Host.State(g) == State.Aggro, 0.5f));
@@ -78,7 +76,6 @@ namespace Gorilla.Tests
             Host.Open();
             PlayerControllerB p = Host.Player(0);
             GorillaAI g = Host.Spawn(new Vector3(0f, 0f, -1.5f));
-            Frame.Step(0.05f);
             g.anger = 100f;
             Assert.True(Host.RunUntil(() => Host.State(g) == State.Aggro, 0.5f));
             Frame.Run(1.3f);
@@ -109,7 +106,6 @@ namespace Gorilla.Tests
             Host.Player(1).transform.position = new Vector3(0f, 0f, 500f);
             Host.Wall(new Vector3(0f, 0.5f, 8.5f), new Vector3(20f, 3f, 0.2f));
             GorillaAI g = Host.Spawn(new Vector3(0f, 0f, -5f));
-            Frame.Step(0.05f);
             var noise = new Vector3(0f, 0f, 7.5f);
             float before = g.anger;
 
@@ -127,7 +123,6 @@ namespace Gorilla.Tests
         {
             Host.Open();
             GorillaAI g = Host.Spawn(new Vector3(0f, 0f, -10f));
-            Frame.Step(0.05f);
 
             g.HitEnemy(1, Host.Player(1));
             Assert.Equal(9, g.enemyHP);
@@ -153,7 +148,6 @@ namespace Gorilla.Tests
             GorillaAI first = Host.Spawn(Vector3.zero);
             GorillaAI second = Host.Spawn(new Vector3(0f, 0f, -40f));
             EnemyAI crawler = Host.SpawnCrawler(new Vector3(2f, 0f, 0f));
-            Frame.Step(0.05f);
 
             first.HitEnemy(1);
             Assert.Equal(State.EnemyAggro, Host.State(first));
@@ -168,7 +162,6 @@ namespace Gorilla.Tests
         {
             Host.Open();
             GorillaAI g = Host.Spawn(new Vector3(0f, 0f, -15f));
-            Frame.Step(0.05f);
 
             Host.Player(1).DamagePlayer(10);
             Frame.Run(0.5f);
@@ -205,7 +198,6 @@ namespace Gorilla.Tests
             Host.Open();
             PlayerControllerB p = Host.Player(0);
             GorillaAI g = Host.Spawn(new Vector3(0f, 0f, -5f));
-            Frame.Step(0.05f);
             g.HitEnemy(3);
 
             Assert.Contains("I don't see no banana. No friend.", Host.Capture(() => g.RecruitGorillaAction(Host.Player(1))));
@@ -232,10 +224,7 @@ namespace Gorilla.Tests
         {
             Host.Open();
             PlayerControllerB owner = Host.Player(0);
-            GorillaAI g = Host.Spawn(new Vector3(0f, 0f, -5f));
-            Frame.Step(0.05f);
-            Host.Recruit(g, owner);
-            Frame.Run(0.5f);
+            GorillaAI g = Host.Friend(owner, new Vector3(0f, 0f, -5f));
             Assert.Equal("Instruct to Stay [E]\nHP 10/10\n point somewhere to order movement / attacks", g.GorillaInteractionTrigger.hoverTip);
 
             g.RecruitGorillaAction(owner);
@@ -259,7 +248,6 @@ namespace Gorilla.Tests
             GorillaAI g = Host.Spawn(new Vector3(0f, 0f, -5f));
             Host.Door(new Vector3(20f, 0f, 0f), true, 1);
             Host.Door(new Vector3(0f, 0f, 300f), false, 1);
-            Frame.Step(0.05f);
             Host.Recruit(g, owner);
             g.HitEnemy(1);
             Frame.Run(1f);
@@ -281,10 +269,7 @@ namespace Gorilla.Tests
         {
             Host.Open();
             PlayerControllerB owner = Host.Player(0);
-            GorillaAI g = Host.Spawn(new Vector3(0f, 0f, -5f));
-            Frame.Step(0.05f);
-            Host.Recruit(g, owner);
-            Frame.Run(0.5f);
+            GorillaAI g = Host.Friend(owner, new Vector3(0f, 0f, -5f));
             owner.gameplayCamera.transform.localRotation = Quaternion.Euler(5f, 0f, 0f);
             var spot = new Vector3(0f, 0f, 1.6f / (float)System.Math.Tan(5.0 * System.Math.PI / 180.0));
 
@@ -324,7 +309,6 @@ namespace Gorilla.Tests
             Host.Door(new Vector3(4f, 0f, 0f), true, 2);
             Host.Door(new Vector3(0f, 0f, 300f), false, 2);
             GorillaAI g = Host.Spawn(Vector3.zero);
-            Frame.Step(0.05f);
 
             Assert.True(Host.RunUntil(() => !g.isOutside, 30f));
             Assert.True(DistanceTo(g, new Vector3(0f, 0f, 300f)) < 1f);
@@ -336,7 +320,6 @@ namespace Gorilla.Tests
             Host.Open();
             Host.MovePlayers(new Vector3(0f, 0f, 500f));
             GorillaAI g = Host.Spawn(Vector3.zero);
-            Frame.Step(0.05f);
             Assert.Single(g.GorillaPassiveSounds, s => s.isPlaying);
             Frame.Run(2f);
             Assert.Single(g.GorillaPassiveSounds, s => s.isPlaying);

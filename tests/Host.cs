@@ -45,10 +45,22 @@ namespace Gorilla.Tests
             return round;
         }
 
+        // spawned and started
         public static GorillaAI Spawn(Vector3 at)
         {
             EnemyType type = EnemyInitializer.Registered.Last(e => e.EnemyType.name == "GorillaEType").EnemyType;
-            return (GorillaAI)RoundManager.Instance.SpawnEnemy(type, at);
+            var gorilla = (GorillaAI)RoundManager.Instance.SpawnEnemy(type, at);
+            Frame.Step(0.05f);
+            return gorilla;
+        }
+
+        // a gorilla recruited by the player, following it
+        public static GorillaAI Friend(PlayerControllerB owner, Vector3 at)
+        {
+            GorillaAI gorilla = Spawn(at);
+            Recruit(gorilla, owner);
+            Frame.Run(0.5f);
+            return gorilla;
         }
 
         public static EnemyAI SpawnCrawler(Vector3 at)

@@ -144,11 +144,8 @@ namespace Gorilla.Tests
         public void P6_OnlyTheLocalPlayersPointEmoteOrdersTheirGorilla()
         {
             Host.Open();
-            GorillaAI mine = Host.Spawn(new Vector3(0f, 0f, -10f));
-            GorillaAI theirs = Host.Spawn(new Vector3(5f, 0f, -10f));
-            Host.Recruit(mine, Host.Player(0));
-            Host.Recruit(theirs, Host.Player(1));
-            Frame.Run(0.5f);
+            GorillaAI mine = Host.Friend(Host.Player(0), new Vector3(0f, 0f, -10f));
+            GorillaAI theirs = Host.Friend(Host.Player(1), new Vector3(5f, 0f, -10f));
 
             Host.Player(0).PerformEmote(1);
             Host.Player(1).PerformEmote(2);
@@ -164,9 +161,7 @@ namespace Gorilla.Tests
         public void PointEmoteIsNotForwardedOnceTheEmoteIsRunning()
         {
             Host.Open();
-            GorillaAI mine = Host.Spawn(new Vector3(0f, 0f, -10f));
-            Host.Recruit(mine, Host.Player(0));
-            Frame.Run(0.5f);
+            GorillaAI mine = Host.Friend(Host.Player(0), new Vector3(0f, 0f, -10f));
             Host.Player(0).isPlayerDead = true;
 
             Host.Player(0).PerformEmote(2);

@@ -14,7 +14,6 @@ namespace Gorilla.Tests
         {
             Host.Open();
             GorillaAI g = Host.Spawn(Vector3.zero);
-            Frame.Step(0.05f);
             PlayerControllerB p = Host.Player(0);
             float Gain(float distance, bool looking, bool crouching)
             {
@@ -51,7 +50,6 @@ namespace Gorilla.Tests
             Host.Player(0).transform.position = new Vector3(0f, 0f, 10f);
             Host.Player(1).transform.position = new Vector3(0f, 0f, 500f);
             GorillaAI g = Host.Spawn(Vector3.zero);
-            Frame.Step(0.05f);
             float Heard(float z, float loudness, int noiseID = 0)
             {
                 g.anger = 0f;
@@ -76,7 +74,6 @@ namespace Gorilla.Tests
             Host.Open();
             PlayerControllerB p = Host.Player(0);
             GorillaAI g = Host.Spawn(new Vector3(0f, 0f, -1.5f));
-            Frame.Step(0.05f);
             g.anger = 100f;
             Frame.Run(1.5f);
             UnityEngine.Random.InitState(seed);
@@ -102,7 +99,6 @@ namespace Gorilla.Tests
                 Host.Door(new Vector3(0f, 0f, 100f), false, 5);
                 Host.Door(new Vector3(0f, 0f, 300f), false, 2);
                 GorillaAI g = Host.Spawn(Vector3.zero);
-                Frame.Step(0.05f);
                 Assert.True(Host.RunUntil(() => !g.isOutside, 30f));
                 Assert.Equal(new Vector3(0f, 0f, landZ), g.transform.position);
             }
@@ -113,10 +109,7 @@ namespace Gorilla.Tests
         {
             Host.Open();
             PlayerControllerB owner = Host.Player(0), other = Host.Player(1);
-            GorillaAI g = Host.Spawn(new Vector3(0f, 0f, -5f));
-            Frame.Step(0.05f);
-            Host.Recruit(g, owner);
-            Frame.Run(0.5f);
+            GorillaAI g = Host.Friend(owner, new Vector3(0f, 0f, -5f));
 
             g.ToggleStayServerRpc(other.NetworkObjectId);
             Assert.False(g.stayMode);
@@ -133,7 +126,6 @@ namespace Gorilla.Tests
             Host.Open();
             PlayerControllerB owner = Host.Player(0);
             GorillaAI g = Host.Spawn(new Vector3(0f, 0f, -5f));
-            Frame.Step(0.05f);
             Host.Recruit(g, owner);
             g.RecruitGorillaAction(owner);
             Frame.Run(0.5f);
@@ -153,7 +145,6 @@ namespace Gorilla.Tests
         {
             Host.Open();
             GorillaAI g = Host.Spawn(new Vector3(0f, 0f, -20f));
-            Frame.Step(0.05f);
             g.anger = 110f;
             Assert.True(Host.RunUntil(() => Host.State(g) == State.Aggro, 0.5f));
             Host.MovePlayers(new Vector3(0f, 0f, 200f));
