@@ -30,7 +30,6 @@ public class EnemyAI : NetworkBehaviour
     public int currentBehaviourStateIndex;
     public PlayerControllerB targetPlayer;
     public bool movingTowardsTargetPlayer;
-    public bool moveTowardsDestination = true;
     public Vector3 destination;
     public Vector3 serverPosition;
     public GameObject[] allAINodes = new GameObject[0];
@@ -70,15 +69,13 @@ public class EnemyAI : NetworkBehaviour
         {
             SetDestinationToPosition(allAINodes[Random.Range(0, allAINodes.Length)].transform.position);
         }
-        if (moveTowardsDestination) agent.SetDestination(destination);
+        agent.SetDestination(destination);
         SyncPositionToClients();
     }
 
     public bool SetDestinationToPosition(Vector3 position)
     {
         destination = position;
-        moveTowardsDestination = true;
-        movingTowardsTargetPlayer = false;
         return true;
     }
 
