@@ -2,6 +2,7 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Linq;
 using System.Reflection;
 using System.Runtime.ExceptionServices;
 using UnityEngine.AI;
@@ -116,15 +117,7 @@ namespace UnityEngine
 
         private static List<T> Live<T>() where T : Behaviour
         {
-            var live = new List<T>();
-            foreach (GameObject g in objects.ToArray())
-            {
-                foreach (Component c in g.components)
-                {
-                    if (c is T t && IsLive(t)) live.Add(t);
-                }
-            }
-            return live;
+            return Object.FindObjectsOfType<T>().Where(IsLive).ToList();
         }
 
         private static bool IsLive(Behaviour b)
