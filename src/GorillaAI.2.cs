@@ -855,10 +855,9 @@ namespace Gorilla.src
         {
             if (!RoundManager.Instance.IsHost) return;
             // The release is sent before grabbedPlayer is cleared, because the RPC needs its id.
+            // The release itself clears heldPlayer and pinnedPlayer when it runs.
             if (grabbedPlayer != null) GrabPlayerClientRpc(grabbedPlayer.NetworkObject.NetworkObjectId, false);
             grabbedPlayer = null;
-            pinnedPlayer = null;
-            heldPlayer = null;
             grappling = false;
             basicSlamming = false; // Clear in case grapple ends while slam coroutine is still waiting
             SwitchToBehaviourClientRpc((int)State.Aggro);
@@ -990,6 +989,8 @@ namespace Gorilla.src
                 __rpc_exec_stage = __RpcExecStage.Send;
                 if (!grab)
                 {
+                    if (heldPlayer == null) heldPlayer = pinnedPlayer; // a pinned player is landed too
+                    pinnedPlayer = null;
                     if (heldPlayer == null) return;
                     // On release the player snaps to the nearest navmesh point within 15 m on any
                     // area (-1). If there is none, they stay where they were released.

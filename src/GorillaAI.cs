@@ -1030,12 +1030,11 @@ namespace Gorilla.src
             if (!RoundManager.Instance.IsHost)
                 return;
 
+            // the release clears heldPlayer and pinnedPlayer where it runs
             if (grabbedPlayer != null)
                 GrabPlayerClientRpc(grabbedPlayer.NetworkObject.NetworkObjectId, false);
 
             grabbedPlayer = null;
-            pinnedPlayer = null;
-            heldPlayer = null;
 
             grappling = false;
             basicSlamming = false;
@@ -1139,6 +1138,8 @@ namespace Gorilla.src
         {
             if (!grab)
             {
+                if (heldPlayer == null) heldPlayer = pinnedPlayer; // a pinned player is landed too
+                pinnedPlayer = null;
                 if (heldPlayer == null) return;
                 Vector3 floorPosition = heldPlayer.transform.position;
                 if (NavMesh.SamplePosition(heldPlayer.transform.position, out NavMeshHit hit, 15f, -1))
@@ -2493,11 +2494,15 @@ namespace Gorilla.src
                 if (slot != null && slot.itemProperties.itemName.ToLower().Contains("banana"))
                 {
                     slot.DiscardItem();
-                    HUDManager.Instance.itemSlotIcons[i].enabled = false;
-                    HUDManager.Instance.ClearControlTips();
+                    if (target == RoundManager.Instance.playersManager.localPlayerController)
+                    {
+                        HUDManager.Instance.itemSlotIcons[i].enabled = false;
+                        HUDManager.Instance.ClearControlTips();
+                    }
                     target.activatingItem = false;
                     target.ItemSlots[i] = null;
                     Destroy(slot.gameObject, 1f);
+                    break; // one banana per recruit
                 }
             }
             ulong localPid = RoundManager.Instance.playersManager.localPlayerController.NetworkObject.NetworkObjectId;
