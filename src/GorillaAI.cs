@@ -2487,6 +2487,7 @@ namespace Gorilla.src
                 if (p.NetworkObject.NetworkObjectId == pid) target = p;
             }
             if (target == null) return;
+            ulong localPid = RoundManager.Instance.playersManager.localPlayerController.NetworkObject.NetworkObjectId;
 
             for (int i = 0; i < target.ItemSlots.Length; i++)
             {
@@ -2494,7 +2495,7 @@ namespace Gorilla.src
                 if (slot != null && slot.itemProperties.itemName.ToLower().Contains("banana"))
                 {
                     slot.DiscardItem();
-                    if (target == RoundManager.Instance.playersManager.localPlayerController)
+                    if (localPid == pid)
                     {
                         HUDManager.Instance.itemSlotIcons[i].enabled = false;
                         HUDManager.Instance.ClearControlTips();
@@ -2505,7 +2506,6 @@ namespace Gorilla.src
                     break; // one banana per recruit
                 }
             }
-            ulong localPid = RoundManager.Instance.playersManager.localPlayerController.NetworkObject.NetworkObjectId;
             if (localPid == pid)
             {
                 HUDManager.Instance.DisplayTip("Friend.", "Am friend. Can stay put or follow. Point somewhere and I'll move there. Point to enemy, I kill.");
