@@ -46,8 +46,8 @@ namespace Gorilla
 
         public static Harmony _harmony;
         public static ManualLogSource Logger;
-        public static ConfigEntry<float> soulRarity;
-        public static ConfigEntry<string> devourerSpawnDist;
+        public static ConfigEntry<float> spawnRateMultiplier;
+        public static ConfigEntry<string> spawnWeights;
         public static ConfigEntry<float> angerMultiplier;
 
         private void Awake()
@@ -82,7 +82,7 @@ namespace Gorilla
             {
                 string enemyAssetPath = "GorillaEType";
                 // This reads the bound config entries, so bindVars must already have run.
-                string weights = ScaleAllIntegers(devourerSpawnDist.Value, soulRarity.Value);
+                string weights = ScaleAllIntegers(spawnWeights.Value, spawnRateMultiplier.Value);
 
                 var enemyConfigs = new List<EnemyConfig>
                 {
@@ -142,22 +142,22 @@ namespace Gorilla
 
         public void bindVars()
         {
-            soulRarity = Config.Bind("Spawning", "Enemy Spawnrate Multiplier", 1f, "Changes the spawnrate of the Gorilla across ALL planets. Decimals are accepted, 2.0 = approximately double the spawnrate. 0.5 is half the spawnrate.");
-            devourerSpawnDist = Config.Bind("Spawning", "Enemy Spawn Weights", "ExperimentationLevel:12,AssuranceLevel:24,OffenseLevel:24,MarchLevel:80,AdamanceLevel:80,DineLevel:17,RendLevel:17,TitanLevel:17,ArtificeLevel:32,Modded:55", "The spawn weight of the Gorilla (multiplied by enemy spawnrate value) and the moons that the enemy can spawn on, in the form of a comma separated list of selectable level names and a weight value (e.g. \"ExperimentationLevel:300,DineLevel:20,RendLevel:10,Modded:10\")\r\nThe following strings: \"All\", \"Vanilla\", \"Modded\" are also valid.");
+            spawnRateMultiplier = Config.Bind("Spawning", "Enemy Spawnrate Multiplier", 1f, "Changes the spawnrate of the Gorilla across ALL planets. Decimals are accepted, 2.0 = approximately double the spawnrate. 0.5 is half the spawnrate.");
+            spawnWeights = Config.Bind("Spawning", "Enemy Spawn Weights", "ExperimentationLevel:12,AssuranceLevel:24,OffenseLevel:24,MarchLevel:80,AdamanceLevel:80,DineLevel:17,RendLevel:17,TitanLevel:17,ArtificeLevel:32,Modded:55", "The spawn weight of the Gorilla (multiplied by enemy spawnrate value) and the moons that the enemy can spawn on, in the form of a comma separated list of selectable level names and a weight value (e.g. \"ExperimentationLevel:300,DineLevel:20,RendLevel:10,Modded:10\")\r\nThe following strings: \"All\", \"Vanilla\", \"Modded\" are also valid.");
             angerMultiplier = Config.Bind("Behaviour", "Anger Multiplier", 0.3f, "The higher the value, the quicker the gorilla gets angry from player presence. Set to 0 if you want a peaceful gorilla (towards players that don't attack).");
 
             #region LethalConfig
             // Small multipliers can zero out weights entirely: at the 0.01 minimum, 12 × 0.01 =
             // 0.12 rounds to 0. This needs a restart because the weights are computed only once,
             // in Awake.
-            LethalConfigManager.AddConfigItem(new FloatInputFieldConfigItem(soulRarity, new FloatInputFieldOptions
+            LethalConfigManager.AddConfigItem(new FloatInputFieldConfigItem(spawnRateMultiplier, new FloatInputFieldOptions
             {
                 RequiresRestart = true,
                 Min = 0.01f,
                 Max = 100f
             }));
             // The weight string is read only once at startup, so edits need a restart.
-            LethalConfigManager.AddConfigItem(new TextInputFieldConfigItem(devourerSpawnDist, new TextInputFieldOptions
+            LethalConfigManager.AddConfigItem(new TextInputFieldConfigItem(spawnWeights, new TextInputFieldOptions
             {
                 RequiresRestart = true
             }));

@@ -65,8 +65,8 @@ namespace Gorilla
         }
 
         //configs
-        public static ConfigEntry<float> soulRarity;
-        public static ConfigEntry<string> devourerSpawnDist;
+        public static ConfigEntry<float> spawnRateMultiplier;
+        public static ConfigEntry<string> spawnWeights;
         public static ConfigEntry<float> angerMultiplier;
 
 
@@ -102,7 +102,7 @@ namespace Gorilla
                 string enemyName = "GorillaEType";
                 // For example, with a multiplier of 0.5, "MarchLevel:80,DineLevel:17" becomes
                 // "MarchLevel:40,DineLevel:8".
-                string devourerSpawnDistScaled = ScaleAllIntegers(devourerSpawnDist.Value, soulRarity.Value);
+                string scaledSpawnWeights = ScaleAllIntegers(spawnWeights.Value, spawnRateMultiplier.Value);
                 //SolidLib loads enemy via asset names in the bundle folder, not by folder name.
                 //make sure the .asset files in the bundle folder have the same name as the enemy
                 List<EnemyConfig> enemyConfigList = [
@@ -118,12 +118,12 @@ namespace Gorilla
                     Enabled=true,
                     MaxSpawnCount=100,
                     PowerLevel=2f,
-                    SpawnWeights=devourerSpawnDistScaled
+                    SpawnWeights=scaledSpawnWeights
                 }
                 ];
                 //give the file directory, then enemy config list to initialize enemy
                 EnemyInitializer.Initialize("bcs_gorillaenemybundle", enemyConfigList);
-                Debug.Log("Gorilla Enemy loaded with the following spawn weights: " + devourerSpawnDistScaled);
+                Debug.Log("Gorilla Enemy loaded with the following spawn weights: " + scaledSpawnWeights);
             }
             catch (Exception e)
             {
@@ -196,24 +196,24 @@ namespace Gorilla
         public void bindVars()
         {
             //this config item does not callback, it requires a restart.
-            soulRarity = Config.Bind("Spawning", "Enemy Spawnrate Multiplier", 1f,
+            spawnRateMultiplier = Config.Bind("Spawning", "Enemy Spawnrate Multiplier", 1f,
                     "Changes the spawnrate of the Gorilla across ALL planets. Decimals are accepted, 2.0 = approximately double the spawnrate. 0.5 is half the spawnrate.");
             // Only the digits in this string are scaled; level names and separators are passed to
             // SolidLib unchanged.
-            devourerSpawnDist = Config.Bind("Spawning", "Enemy Spawn Weights", "ExperimentationLevel:12,AssuranceLevel:24,OffenseLevel:24,MarchLevel:80,AdamanceLevel:80,DineLevel:17,RendLevel:17,TitanLevel:17,ArtificeLevel:32,Modded:55",
+            spawnWeights = Config.Bind("Spawning", "Enemy Spawn Weights", "ExperimentationLevel:12,AssuranceLevel:24,OffenseLevel:24,MarchLevel:80,AdamanceLevel:80,DineLevel:17,RendLevel:17,TitanLevel:17,ArtificeLevel:32,Modded:55",
                     "The spawn weight of the Gorilla (multiplied by enemy spawnrate value) and the moons that the enemy can spawn on, in the form of a comma separated list of selectable level names and a weight value (e.g. \"ExperimentationLevel:300,DineLevel:20,RendLevel:10,Modded:10\")\r\nThe following strings: \"All\", \"Vanilla\", \"Modded\" are also valid.");
             angerMultiplier = Config.Bind("Behaviour", "Anger Multiplier", 0.3f,
                     "The higher the value, the quicker the gorilla gets angry from player presence. Set to 0 if you want a peaceful gorilla (towards players that don't attack).");
 
             //config gui entries
-            var spawnRateItem = new FloatInputFieldConfigItem(soulRarity, new FloatInputFieldOptions
+            var spawnRateItem = new FloatInputFieldConfigItem(spawnRateMultiplier, new FloatInputFieldOptions
             {
                 RequiresRestart = true,
                 Min = 0.01f,
                 Max = 100f
             });
             // Spawn weights are read once in Awake, so an edit takes effect only after a restart.
-            var spawnWeightsItem = new TextInputFieldConfigItem(devourerSpawnDist, new TextInputFieldOptions
+            var spawnWeightsItem = new TextInputFieldConfigItem(spawnWeights, new TextInputFieldOptions
             {
                 RequiresRestart = true
             });

@@ -43,7 +43,7 @@ namespace Gorilla.Tests
                 File.WriteAllText(Host.ConfigPath, written.Replace("Anger Multiplier = 0.3", "Anger Multiplier = 0.75"));
                 Host.Reload();
                 Assert.Equal(0.75f, Plugin.angerMultiplier.Value);
-                Assert.Equal(1f, Plugin.soulRarity.Value);
+                Assert.Equal(1f, Plugin.spawnRateMultiplier.Value);
             }
             finally
             {
@@ -58,10 +58,10 @@ namespace Gorilla.Tests
             Host.LoadPlugin();
             BaseConfigItem[] items = LethalConfigManager.Items.TakeLast(3).ToArray();
             var rate = Assert.IsType<FloatInputFieldOptions>(Assert.IsType<FloatInputFieldConfigItem>(items[0]).Options);
-            Assert.Same(Plugin.soulRarity, items[0].Entry);
+            Assert.Same(Plugin.spawnRateMultiplier, items[0].Entry);
             Assert.True(rate.RequiresRestart);
             Assert.Equal((0.01f, 100f), (rate.Min, rate.Max));
-            Assert.Same(Plugin.devourerSpawnDist, Assert.IsType<TextInputFieldConfigItem>(items[1]).Entry);
+            Assert.Same(Plugin.spawnWeights, Assert.IsType<TextInputFieldConfigItem>(items[1]).Entry);
             Assert.True(items[1].Options.RequiresRestart);
             var anger = Assert.IsType<FloatInputFieldOptions>(items[2].Options);
             Assert.Same(Plugin.angerMultiplier, items[2].Entry);
