@@ -133,11 +133,10 @@ namespace Gorilla
             }
             try
             {
-                // If the bundle failed to load, this is null and the next line throws; the catch
-                // below logs that exception.
-                AssetBundle BananaBundle = Assets.BananaBundle;
-                bananaPrefab = BananaBundle.LoadAsset<GameObject>("bcsBanana") as GameObject;
-                bananaItem = BananaBundle.LoadAsset<Item>("BananaItem") as Item;
+                // If the bundle failed to load, Assets.BananaBundle is null and the next line
+                // throws; the catch below logs that exception.
+                bananaPrefab = Assets.BananaBundle.LoadAsset<GameObject>("bcsBanana");
+                bananaItem = Assets.BananaBundle.LoadAsset<Item>("BananaItem");
 
                 // The item goes to LethalLib, and its prefab is registered with the network
                 // prefabs so clients can spawn it.
