@@ -325,9 +325,9 @@ namespace Gorilla.src
                 {
                     bananaCooldown = bananaCooldownSet;
                     // spawn a banana at the gorilla
-                    GameObject bb = GameObject.Instantiate(Plugin.bananaPrefab, transform.position, transform.rotation);
-                    bb.GetComponent<NetworkObject>().Spawn(false);
-                    bb.GetComponent<GrabbableObject>().SetScrapValue(18);
+                    GameObject banana = GameObject.Instantiate(Plugin.bananaPrefab, transform.position, transform.rotation);
+                    banana.GetComponent<NetworkObject>().Spawn(false);
+                    banana.GetComponent<GrabbableObject>().SetScrapValue(18);
                     availableBananas--;
 
                 }
@@ -421,7 +421,7 @@ namespace Gorilla.src
         public void AudioStep()
         {
             // given each audio type, moves the length of the array used in randomly play the sounds
-            int temp = 0;
+            int soundCount = 0;
 
             switch ((State)currentBehaviourStateIndex)
             {
@@ -429,7 +429,7 @@ namespace Gorilla.src
                 case State.InvestigateNoise:
                 case State.Guard:
                 case State.HeadingToEntrance:
-                    temp = GorillaPassiveSounds.Length;
+                    soundCount = GorillaPassiveSounds.Length;
                     foreach (var x in GorillaPassiveSounds)
                     {
                         if (x.isPlaying)
@@ -440,7 +440,7 @@ namespace Gorilla.src
                     break;
 
                 case State.AssertDom:
-                    temp = GorillaStressedSounds.Length;
+                    soundCount = GorillaStressedSounds.Length;
                     foreach (var x in GorillaStressedSounds)
                     {
                         if (x.isPlaying)
@@ -452,7 +452,7 @@ namespace Gorilla.src
 
                 case State.Aggro:
                 case State.EnemyAggro:
-                    temp = GorillaAngrySounds.Length;
+                    soundCount = GorillaAngrySounds.Length;
                     foreach (var x in GorillaAngrySounds)
                     {
                         if (x.isPlaying)
@@ -463,7 +463,7 @@ namespace Gorilla.src
                     break;
             }
             // state audio queue
-            PushSoundClientRpc((State)currentBehaviourStateIndex, UnityEngine.Random.Range(0, temp));
+            PushSoundClientRpc((State)currentBehaviourStateIndex, UnityEngine.Random.Range(0, soundCount));
         }
 
         private void DoPatrol() // DoPatrol - target checking behavior; falls out to AssertDom
