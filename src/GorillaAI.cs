@@ -183,7 +183,7 @@ namespace Gorilla.src
         private float timeTillGrapplingAvailable = 0f;
         private bool basicSlamming = false;
         private int basicSlamTicks = 20;
-        private float beatdownTicks = 46f;
+        private int beatdownTicks = 46;
         private int beatDownSlamIndex = 36;
 
         private GameNetcodeStuff.PlayerControllerB grabbedPlayer;
@@ -414,7 +414,7 @@ namespace Gorilla.src
                     break;
             }
 
-            timeTillGrapplingAvailable -= 0.2f;
+            timeTillGrapplingAvailable -= AIIntervalTime;
         }
 
         // GorillaAI - AudioStep
@@ -694,7 +694,7 @@ namespace Gorilla.src
             else
             {
                 // standing and looking around
-                transform.Rotate(0f, investigateTurnSpeed * 0.2f, 0f);
+                transform.Rotate(0f, investigateTurnSpeed * AIIntervalTime, 0f);
                 if (Time.time >= investigateLookEndsAt)
                 {
                     StartSearch(transform.position);
@@ -918,7 +918,7 @@ namespace Gorilla.src
         }
         private void DoAggro()
         {
-            agent.speed = moveSpeed * (Math.Clamp(1.5f * (anger / staminaDivisor), 0.75f, 1.5f));
+            agent.speed = moveSpeed * (Math.Clamp(1.5f * (anger / staminaDivisor), staminaSpeedMin, 1.5f));
             MovementAnimationBlock();
             PlayerControllerB visible = FindVisiblePlayer();
             if (visible != null)
@@ -928,7 +928,7 @@ namespace Gorilla.src
             }
             else
             {
-                timeSinceSeen += 0.2f;
+                timeSinceSeen += AIIntervalTime;
             }
 
             anger -= angerDecayPerTick / 4f;
@@ -1404,7 +1404,7 @@ namespace Gorilla.src
             List<EnemyAI> keys = new List<EnemyAI>(provokedEnemies.Keys);
             foreach (EnemyAI e in keys)
             {
-                provokedEnemies[e] -= 0.2f;
+                provokedEnemies[e] -= AIIntervalTime;
                 if (provokedEnemies[e] <= 0f || e == null || e.isEnemyDead)
                 {
                     provokedEnemies.Remove(e);
@@ -1718,7 +1718,7 @@ namespace Gorilla.src
                 return;
             }
 
-            healTimer += 0.2f;
+            healTimer += AIIntervalTime;
             if (healTimer < healIntervalSeconds) return;
             healTimer = 0f;
 
@@ -1980,7 +1980,7 @@ namespace Gorilla.src
 
             // arrived: sit at the spot; stay mode holds here until called again
             if (stayMode) return;
-            commandHoldTimer -= 0.2f;
+            commandHoldTimer -= AIIntervalTime;
             if (commandHoldTimer <= 0f) EndCommand();
         }
 
@@ -2126,8 +2126,8 @@ namespace Gorilla.src
 
         private IEnumerator EnemyGrabAttack(EnemyAI victim, bool beatdown)
         {
-            int totalTicks = beatdown ? 46 : 40; // tick counts match the player versions above
-            int slam2Tick = beatdown ? 36 : 27;
+            int totalTicks = beatdown ? beatdownTicks : whiplashTicks; // tick counts match the player versions above
+            int slam2Tick = beatdown ? beatDownSlamIndex : 27;
 
             if (beatdown)
             {
@@ -2217,7 +2217,7 @@ namespace Gorilla.src
         // the same segments off the queue
         private void UpdateTreeHopRoam()
         {
-            timeSinceTreeHop += 0.2f;
+            timeSinceTreeHop += AIIntervalTime;
 
             if (treeHopWalking)
             {
