@@ -15,7 +15,7 @@ namespace Gorilla.Tests
         }
 
         [Fact]
-        public void G1_SpawnsPatrollingAndAngerBuildsNearPlayersThenDecays()
+        public void SpawnsPatrollingAndAngerBuildsNearPlayersThenDecays()
         {
             Host.Open();
             for (int i = 0; i < 3; i++) new GameObject("node") { tag = "OutsideAINode" }.transform.position = new Vector3(20f * i - 20f, 0f, 20f);
@@ -33,7 +33,7 @@ namespace Gorilla.Tests
         }
 
         [Fact]
-        public void G2_WarnsWithAChestBeatRepositionsCalmsAndChases()
+        public void WarnsWithAChestBeatRepositionsCalmsAndChases()
         {
             Host.Open();
             GorillaAI g = Host.Spawn(new Vector3(0f, 0f, -6f));
@@ -53,7 +53,7 @@ namespace Gorilla.Tests
         }
 
         [Fact]
-        public void G3_ChasesTheClosestPlayerFasterWithAngerAndGivesUpWhenCalm()
+        public void ChasesTheClosestPlayerFasterWithAngerAndGivesUpWhenCalm()
         {
             Host.Open();
             GorillaAI g = Host.Spawn(new Vector3(0f, 0f, -20f));
@@ -71,7 +71,7 @@ namespace Gorilla.Tests
         }
 
         [Fact]
-        public void G4_GrapplesAPlayerThenSlamsDuringTheCooldown()
+        public void GrapplesAPlayerThenSlamsDuringTheCooldown()
         {
             Host.Open();
             PlayerControllerB p = Host.Player(0);
@@ -99,7 +99,7 @@ namespace Gorilla.Tests
         }
 
         [Fact]
-        public void G5_ALoudNoiseByAPlayerAngersItAndItGoesToLookAround()
+        public void ALoudNoiseByAPlayerAngersItAndItGoesToLookAround()
         {
             Host.Open();
             Host.Player(0).transform.position = new Vector3(0f, 0f, 10f);
@@ -119,7 +119,7 @@ namespace Gorilla.Tests
         }
 
         [Fact]
-        public void G6_AHitFromAPlayerStartsAChaseAndZeroHpKillsIt()
+        public void AHitFromAPlayerStartsAChaseAndZeroHpKillsIt()
         {
             Host.Open();
             GorillaAI g = Host.Spawn(new Vector3(0f, 0f, -10f));
@@ -141,7 +141,7 @@ namespace Gorilla.Tests
         }
 
         [Fact]
-        public void G7_HitByAnEnemyItAndItsNeighboursBeatItToDeathThenPatrol()
+        public void HitByAnEnemyItAndItsNeighboursBeatItToDeathThenPatrol()
         {
             Host.Open();
             Host.MovePlayers(new Vector3(0f, 0f, 500f));
@@ -158,7 +158,7 @@ namespace Gorilla.Tests
         }
 
         [Fact]
-        public void G8_AnEnemyThatHurtsAPlayerNearbyBecomesItsTarget()
+        public void AnEnemyThatHurtsAPlayerNearbyBecomesItsTarget()
         {
             Host.Open();
             GorillaAI g = Host.Spawn(new Vector3(0f, 0f, -15f));
@@ -175,7 +175,7 @@ namespace Gorilla.Tests
         }
 
         [Fact]
-        public void G9_DropsABananaWorth18EveryThirtySecondsFourTimes()
+        public void DropsABananaWorth18EveryThirtySecondsFourTimes()
         {
             Host.Open();
             Host.MovePlayers(new Vector3(0f, 0f, 500f));
@@ -193,7 +193,7 @@ namespace Gorilla.Tests
         }
 
         [Fact]
-        public void G10_ABananaRecruitsItAndNoBananaIsRefused()
+        public void ABananaRecruitsItAndNoBananaIsRefused()
         {
             Host.Open();
             PlayerControllerB p = Host.Player(0);
@@ -220,7 +220,7 @@ namespace Gorilla.Tests
         }
 
         [Fact]
-        public void G11_TheOwnerTogglesStayAndFollowAndOthersAreTurnedAway()
+        public void TheOwnerTogglesStayAndFollowAndOthersAreTurnedAway()
         {
             Host.Open();
             PlayerControllerB owner = Host.Player(0);
@@ -241,7 +241,7 @@ namespace Gorilla.Tests
         }
 
         [Fact]
-        public void G12_AFollowerGuardsItsOwnerHealsAndFollowsThroughAnEntrance()
+        public void AFollowerGuardsItsOwnerHealsAndFollowsThroughAnEntrance()
         {
             Host.Open();
             PlayerControllerB owner = Host.Player(0);
@@ -265,7 +265,7 @@ namespace Gorilla.Tests
         }
 
         [Fact]
-        public void G13_PointingSendsTheOwnersGorillaToTheSpotOrAtAnEnemy()
+        public void PointingSendsTheOwnersGorillaToTheSpotOrAtAnEnemy()
         {
             Host.Open();
             PlayerControllerB owner = Host.Player(0);
@@ -287,7 +287,7 @@ namespace Gorilla.Tests
         }
 
         [Fact]
-        public void G14_RoamingAloneItClimbsATreeAndDropsNearIt()
+        public void RoamingAloneItClimbsATreeAndDropsNearIt()
         {
             Host.Open();
             Host.MovePlayers(new Vector3(0f, 0f, 500f));
@@ -302,7 +302,7 @@ namespace Gorilla.Tests
         }
 
         [Fact]
-        public void G15_APatrollingGorillaNearAnEntranceGoesThrough()
+        public void APatrollingGorillaNearAnEntranceGoesThrough()
         {
             Host.Open();
             Host.MovePlayers(new Vector3(500f, 0f, 500f));
@@ -315,7 +315,7 @@ namespace Gorilla.Tests
         }
 
         [Fact]
-        public void G16_EachTickWithoutAStateSoundPlaysOneOfTheStatesSounds()
+        public void EachTickWithoutAStateSoundPlaysOneOfTheStatesSounds()
         {
             Host.Open();
             Host.MovePlayers(new Vector3(0f, 0f, 500f));

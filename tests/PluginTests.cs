@@ -20,7 +20,7 @@ namespace Gorilla.Tests
         private const string DefaultWeights = "ExperimentationLevel:12,AssuranceLevel:24,OffenseLevel:24,MarchLevel:80,AdamanceLevel:80,DineLevel:17,RendLevel:17,TitanLevel:17,ArtificeLevel:32,Modded:55";
 
         [Fact]
-        public void P1_LoadLogsLastAndAppliesThePatches()
+        public void LoadLogsLastAndAppliesThePatches()
         {
             Host.LoadPlugin();
             Assert.EndsWith("Plugin milaBex is loaded!", Host.LoadLog.Trim());
@@ -29,7 +29,7 @@ namespace Gorilla.Tests
         }
 
         [Fact]
-        public void P2_SettingsAreWrittenWithDefaultsAndReadBackAtTheNextLoad()
+        public void SettingsAreWrittenWithDefaultsAndReadBackAtTheNextLoad()
         {
             Host.LoadPlugin();
             string written = File.ReadAllText(Host.ConfigPath);
@@ -53,7 +53,7 @@ namespace Gorilla.Tests
         }
 
         [Fact]
-        public void P3_ThreeItemsReachTheConfigMenu()
+        public void ThreeItemsReachTheConfigMenu()
         {
             Host.LoadPlugin();
             BaseConfigItem[] items = LethalConfigManager.Items.TakeLast(3).ToArray();
@@ -70,7 +70,7 @@ namespace Gorilla.Tests
         }
 
         [Fact]
-        public void P4_ScaledWeightsAreRegisteredWithTheBundlesAssetsAndLogged()
+        public void ScaledWeightsAreRegisteredWithTheBundlesAssetsAndLogged()
         {
             Host.LoadPlugin();
             try
@@ -95,7 +95,7 @@ namespace Gorilla.Tests
         }
 
         [Fact]
-        public void P4_MalformedWeightsAreLoggedAndLoadingGoesOn()
+        public void MalformedWeightsAreLoggedAndLoadingGoesOn()
         {
             Host.LoadPlugin();
             int registered = EnemyInitializer.Registered.Count;
@@ -116,7 +116,7 @@ namespace Gorilla.Tests
         }
 
         [Fact]
-        public void P5_TheBananaIsRegisteredAndAMissingBundleIsLogged()
+        public void TheBananaIsRegisteredAndAMissingBundleIsLogged()
         {
             Host.LoadPlugin();
             Assert.Equal("Banana", Plugin.bananaItem.itemName);
@@ -141,7 +141,7 @@ namespace Gorilla.Tests
         }
 
         [Fact]
-        public void P6_OnlyTheLocalPlayersPointEmoteOrdersTheirGorilla()
+        public void OnlyTheLocalPlayersPointEmoteOrdersTheirGorilla()
         {
             Host.Open();
             GorillaAI mine = Host.Friend(Host.Player(0), new Vector3(0f, 0f, -10f));
